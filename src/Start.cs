@@ -387,7 +387,7 @@ namespace Microsoft.WindowsAPIDecodePack
 
             // The "R" format produces an RFC 1123 date, and this exact string must appear both in
             // the signed text and in the query.
-            string date = DateTime.Now.ToString("R");
+            string date = DateTime.UtcNow.ToString("R");
 
             string signatureOrigin = $"GET {uri.AbsolutePath} HTTP/1.1";
 
