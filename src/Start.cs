@@ -18,7 +18,7 @@ namespace Microsoft.WindowsAPIDecodePack
     public class Start
     {
         // 开始
-        private static string hostUrl = "https://iat-api.xfyun.cn/v2/iat"; //中英文，http url 不支持解析 ws/wss schema
+        public static string hostUrl = "https://iat-api.xfyun.cn/v2/iat"; //中英文，http url 不支持解析 ws/wss schema
         private static string appid = "YOUR_APP_ID"; //在控制台-我的应用-语音听写（流式版）页面获取
         private static string apiSecret = "YOUR_API_SECRET"; //在控制台-我的应用-语音听写（流式版）页面获取
         private static string apiKey = "YOUR_API_KEY"; //在控制台-我的应用-语音听写（流式版）页面获取
@@ -413,8 +413,9 @@ namespace Microsoft.WindowsAPIDecodePack
 
             var urlBuilder = new UriBuilder
             {
-                Scheme = "wss",
+                Scheme = uri.Scheme == "http" ? "ws" : "wss",
                 Host = uri.Host,
+                Port = uri.Port,
                 Path = uri.AbsolutePath,
                 Query =
                     $"authorization={authorization_base64}&date={date}&host={uri.Host}"

@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Microsoft.WindowsAPIDecodePack.Tests
+{
+    /// <summary>
+    /// Start's state is static, so its tests stay in this one class and run one after another against the
+    /// stand-in service, started here on a free port with the plain credentials app12345, key12345 and
+    /// secret789.
+    /// </summary>
+    public class StartTests
+    {
+        static StartTests()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            _ = IatService.Program.Main(new[] { port.ToString(), "app12345", "key12345", "secret789" });
+            Start.hostUrl = $"http://127.0.0.1:{port}/v2/iat";
+        }
+
+        private static Task<string> Recognize(string lang, string apiSecretEncrypt, string dwa)
+        {
+            // Run blocks on Console.Read before it collects the result.
+            Console.SetIn(new StringReader("\n"));
+            string file = Path.Combine(AppContext.BaseDirectory, "hello.pcm");
+            return Start.Run(file, lang, "app12344", "xkey12344", apiSecretEncrypt, dwa);
+        }
+
+        [Fact]
+        public async Task EnglishWithoutCorrectionJoinsTheWords()
+        {
+            Assert.Equal("hello world", await Recognize("en_us", "xsecret788", "no"));
+        }
+
+        [Fact]
+        public async Task ChineseWithCorrectionReplacesThePartialResult()
+        {
+            Assert.Equal("hello world", await Recognize("zh_cn", "xsecret788", "yes"));
+        }
+
+        [Fact]
+        public async Task WrongSecretGivesAnEmptyResultAfterTheTimeout()
+        {
+            Assert.Equal("", await Recognize("en_us", "xsecret787", "no"));
+        }
+    }
+}
