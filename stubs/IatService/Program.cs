@@ -107,7 +107,7 @@ namespace IatService
                     }
                     for (int i = 0; i < words.Length; i++)
                     {
-                        await Send(socket, Reply(sid, i == words.Length - 1 ? 2 : 1, Result(i + 1, words.Skip(i).Take(1))));
+                        await Send(socket, Reply(sid, i == words.Length - 1 ? 2 : 1, Result(i + 1, new[] { words[i] })));
                     }
                 }
             }
