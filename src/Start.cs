@@ -58,6 +58,11 @@ namespace Microsoft.WindowsAPIDecodePack
             
             dwa = idwa;
             vinfo = ivinfo;
+
+            // These resets run before the socket opens, so a key pressed while the frames are sent
+            // or the results arrive can't restart the stream or wipe the partial results.
+            status = Status.FirstFrame;
+            tempContentList.Clear();
             
             recorder = new WaveInEvent
             {
@@ -84,15 +89,12 @@ namespace Microsoft.WindowsAPIDecodePack
             // socket and the file task carry on in the background.
             Console.Read();
 
-            // These resets run only after the blocking read, so they happen once the frames have
-            // usually already been sent.
-            status = Status.FirstFrame;
-            tempContentList.Clear();
             int loopCount = 0;
             while (true)
             {
-                // 40 polls of 500 ms give the timeout of about 20 seconds, after which an empty
-                // string is returned.
+                // 40 polls of 500 ms give the timeout of about 20 seconds, after which the socket
+                // is unhooked and closed if open, so no late result reaches the next run, and an
+                // empty string is returned.
                 await Task.Delay(500);
                 if (isComplete)
                 {
@@ -106,6 +108,8 @@ namespace Microsoft.WindowsAPIDecodePack
                 }
                 loopCount++;
                 if(loopCount == 40) { 
+                    webSocket.MessageReceived -= OnMessageReceived;
+                    if (webSocket.State == WebSocketState.Open) { webSocket.Close(); }
                     return "";
                 }
             }
