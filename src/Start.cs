@@ -203,7 +203,7 @@ namespace Microsoft.WindowsAPIDecodePack
                     status = Status.ContinueFrame;
                     break;
                 case Status.ContinueFrame: //发送中间帧音频，不带business参数
-                    object mp3Frame = new JObject
+                    object continueFrame = new JObject
                     {
                         //填充data
                         ["data"] = new JObject
@@ -214,7 +214,7 @@ namespace Microsoft.WindowsAPIDecodePack
                             ["audio"] = Convert.ToBase64String(e.Buffer, 0, e.BytesRecorded)
                         }
                     };
-                    webSocket.Send(mp3Frame.ToString());
+                    webSocket.Send(continueFrame.ToString());
                     break;
                 // When the file is exhausted this frame is sent with zero audio bytes; status 2
                 // tells the service the audio has ended.
@@ -264,23 +264,21 @@ namespace Microsoft.WindowsAPIDecodePack
                 {
                     return;
                 }
-                foreach (var ws1 in ws)
+                foreach (var segment in ws)
                 {
                     // Only the first candidate word of each segment is taken.
-                    str += ws1.cw[0].w;
+                    str += segment.cw[0].w;
                 }
                 Console.WriteLine();
                 if (dwa == "yes" && langStr == "zh_cn")
                 {
                     // Each message is stored under its sn so that a later "rpl" message can clear
                     // the range it replaces.
-                    var temp = new XFASRSN
+                    tempContentList.Add(new XFASRSN
                     {
                         SN = (int)data.result.sn,
                         SNContent = str
-                    };
-
-                    tempContentList.Add(temp);
+                    });
 
                     //替换操作
                     if (data.result.pgs == "rpl")
