@@ -21,11 +21,11 @@ namespace Microsoft.WindowsAPIDecodePack
         {
             DESCryptoServiceProvider provider = new DESCryptoServiceProvider();
             byte[] key = Encoding.Unicode.GetBytes(encryptKey);
-            byte[] key2 = Encoding.Unicode.GetBytes(str);
+            byte[] data = Encoding.Unicode.GetBytes(str);
             MemoryStream stream = new MemoryStream();
-            CryptoStream stream2 = new CryptoStream(stream, provider.CreateEncryptor(key, key), CryptoStreamMode.Write);
-            stream2.Write(key2, 0, key2.Length);
-            stream2.FlushFinalBlock();
+            CryptoStream cryptoStream = new CryptoStream(stream, provider.CreateEncryptor(key, key), CryptoStreamMode.Write);
+            cryptoStream.Write(data, 0, data.Length);
+            cryptoStream.FlushFinalBlock();
             return Convert.ToBase64String(stream.ToArray());
         }
 
@@ -38,11 +38,11 @@ namespace Microsoft.WindowsAPIDecodePack
         {
             DESCryptoServiceProvider provider = new DESCryptoServiceProvider();
             byte[] key = Encoding.Unicode.GetBytes(encryptKey);
-            byte[] key2 = Convert.FromBase64String(str);
+            byte[] data = Convert.FromBase64String(str);
             MemoryStream stream = new MemoryStream();
-            CryptoStream stream2 = new CryptoStream(stream, provider.CreateDecryptor(key, key), CryptoStreamMode.Write);
-            stream2.Write(key2, 0, key2.Length);
-            stream2.FlushFinalBlock();
+            CryptoStream cryptoStream = new CryptoStream(stream, provider.CreateDecryptor(key, key), CryptoStreamMode.Write);
+            cryptoStream.Write(data, 0, data.Length);
+            cryptoStream.FlushFinalBlock();
             return Encoding.Unicode.GetString(stream.ToArray());
         }
 
