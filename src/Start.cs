@@ -391,18 +391,18 @@ namespace Microsoft.WindowsAPIDecodePack
             // the signed text and in the query.
             string date = DateTime.UtcNow.ToString("R");
 
-            string signatureOrigin = $"GET {uri.AbsolutePath} HTTP/1.1";
+            string requestLine = $"GET {uri.AbsolutePath} HTTP/1.1";
 
             // The lines must be in the order host, date, request line, joined by "\n", matching
             // the headers list in the authorization value; any change in order or spacing alters
             // the signature.
-            string signatureSha = $"host: {uri.Host}\ndate: {date}\n{signatureOrigin}";
+            string signatureText = $"host: {uri.Host}\ndate: {date}\n{requestLine}";
 
             HMAC hmacsha256 = HMAC.Create("System.Security.Cryptography.HMACSHA256");
 
             hmacsha256.Key = Encoding.UTF8.GetBytes(apiSecret);
 
-            byte[] hashBytes = hmacsha256.ComputeHash(Encoding.UTF8.GetBytes(signatureSha));
+            byte[] hashBytes = hmacsha256.ComputeHash(Encoding.UTF8.GetBytes(signatureText));
 
             string signature = Convert.ToBase64String(hashBytes);
 
